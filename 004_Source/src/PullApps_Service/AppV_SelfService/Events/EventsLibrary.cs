@@ -1,0 +1,8 @@
+namespace AppV_SelfService
+{
+    public class LogonData
+    {
+        public int SessionId;
+        public System.DirectoryServices.AccountManagement.ComputerPrincipal CurrentMachineWindowsIdentity;
+    }
+}
