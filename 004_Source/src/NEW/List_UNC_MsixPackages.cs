@@ -88,6 +88,7 @@ namespace AppV_SelfService
                                 if (g.ToString() != null)
                                 {
                                     string listingFilename = g.ToString();
+                                    newitem.AddMsixFileName(listingFilename);
                                     // skip this line for now as we will process these with the ZipInputStream outside the loop
                                 }
                             }
@@ -106,6 +107,7 @@ namespace AppV_SelfService
                                 if (g.ToString() != null)
                                 {
                                     string listingFilename = g.ToString();
+                                    newitem.AddMsixFileName(listingFilename);
                                     // skip this line for now as we will process these with the ZipInputStream outside the loop
                                 }
                             }

@@ -679,8 +679,8 @@ namespace AppV_SelfService
             {
                 if (!EventLogCreationState)
                 {
-                    EventLog.DeleteEventSource(eSource);
-                    EventLog.DeleteEventSource(eSource2);
+                    if (EventLog.SourceExists(eSource)) EventLog.DeleteEventSource(eSource);
+                    if (EventLog.SourceExists(eSource2)) EventLog.DeleteEventSource(eSource2);
 
                     mySourceData = new EventSourceCreationData(eSource, eLog);
                     mySourceData2 = new EventSourceCreationData(eSource2, eLog);
@@ -2029,7 +2029,7 @@ namespace AppV_SelfService
 
                 if (DepConfigFile != null && DepConfigFile.Length > 0)
                 {
-                    aCmd2.Parameters.Add("DynamicDeploymentConfiguration", DepConfigFile);
+                    aCmd2.Parameters.Add("DynamicDeploymentConfiguration", Folder + pathSep + DepConfigFile);
                 }
 
                 pipeL.Commands.Add(aCmd2);
@@ -2714,9 +2714,10 @@ namespace AppV_SelfService
                                     break;
                                 try
                                 {
-                                    if(xx1.isAssignedToMachine)
+                                    if (xx1.isAssignedToMachine || (!xx1.isAssignedToUser && xx1.isAssignedSomehow))
                                     {
                                         DumpToEventLog(3, PrintSessionId(SessionId) + " Installing Msix Package to machine " + xx1.DisplayName );
+                                        AddProvisionedPackage_Msix(xx1.uItem_msix.UNC_Folder, xx1.uItem_msix.Msix_Filename);
                                     }
                                     if (xx1.isAssignedToUser)
                                     {
@@ -2752,9 +2753,10 @@ namespace AppV_SelfService
                                     break;
                                 try
                                 {
-                                    if(xx1.isAssignedToMachine)
+                                    if (xx1.isAssignedToMachine || (!xx1.isAssignedToUser && xx1.isAssignedSomehow))
                                     {
                                         DumpToEventLog(3, PrintSessionId(SessionId) + " Installing Msix Package to machine " + xx1.DisplayName );
+                                        AddProvisionedPackage_Msix(xx1.uItem_msix.UNC_Folder, xx1.uItem_msix.Msix_Filename);
                                     }
                                     if(xx1.isAssignedToUser)
                                     {
@@ -2989,7 +2991,7 @@ namespace AppV_SelfService
                                                     else
                                                         assignedToAllToUser = false;
 
-                                                    if (xx1.isAssignedToMachine)
+                                                    if (xx1.isAssignedToMachine || (!xx1.isAssignedToUser && xx1.isAssignedSomehow))
                                                     {
                                                         knownGlobally = true;
                                                     }
@@ -3661,7 +3663,7 @@ namespace AppV_SelfService
                     else
                     {
                         // i.e. it does not have a client assignment
-                        if (pf.IsAuthorizedAsUser || pf.IsAuthorizedAsMachine)
+                        if (pf.IsAuthorized)
                         {
                             if (pf.PkgVersions.Count > 0)
                             {
