@@ -39,6 +39,7 @@ namespace System.DirectoryServices.AccountManagement
     {
         public PrincipalContext Context { get; protected set; }
         public SecurityIdentifier Sid { get; protected set; }
+        public string Name { get; protected set; }
 
         public bool IsMemberOf(PrincipalContext context, IdentityType identityType, string identityValue)
         {

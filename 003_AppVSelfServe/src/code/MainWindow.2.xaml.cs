@@ -12,14 +12,6 @@ namespace AppV_SelfServe
     {
         public static List<Principal> MachinesGroupsPrincipalList = new List<Principal>();
 
-        public struct MyGridColors
-        {
-            public SolidColorBrush BorderBrush;
-            public SolidColorBrush Background;
-            public SolidColorBrush ForegroundLabel;
-            public SolidColorBrush ForegroundData;
-        }
-
         private static bool EventLogCreationState = false;
         private static string eSource2 = "PullApps-SelfServe";
         private static string eLog = "LorroTia-PullApps";

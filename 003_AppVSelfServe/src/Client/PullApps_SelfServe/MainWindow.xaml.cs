@@ -257,7 +257,7 @@ namespace AppV_SelfServe
                     Pipeline pipeline = runspace.CreatePipeline();
                     Command cmd = new Command("Disable-AppvClientConnectionGroup");                    
                     cmd.Parameters.Add("GroupId", GroupID);
-                    cmd.Parameters.Add("GroupVersionId", GroupVersionId);
+                    cmd.Parameters.Add("VersionId", GroupVersionId);
                     if (asGlobal)
                     {
                         cmd.Parameters.Add("Global");
