@@ -327,6 +327,7 @@ namespace AppV_SelfServe.Lists
                                 if (match.Success)
                                 {
                                     string x = match.Groups["name"].ToString();
+                                    pMsix.AddMsixFileName(x);
                                 }
                             }
                         }
@@ -343,6 +344,7 @@ namespace AppV_SelfServe.Lists
                                 if (match.Success)
                                 {
                                     string x = match.Groups["name"].ToString();
+                                    pMsix.AddMsixFileName(x);
                                 }
                             }
                         }
