@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using AadIfLibrary;
@@ -14,10 +13,7 @@ namespace PullApps.Tests
         // answers one request with the status and body given, and hands back the request's Authorization header
         private static async Task<JObject> CallAgainst(int status, string body, string[] authorization)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestEnvironment.FreePort();
             string url = "http://127.0.0.1:" + port + "/beta/groups/";
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(url);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using AppV_SelfService;
 using Microsoft.Win32;
@@ -54,6 +56,16 @@ namespace PullApps.Tests
                 return new string[0];
             }
             return Directory.GetFiles(EventLogFolder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
+        }
+
+        // a port on 127.0.0.1 that nothing listens on
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public static void WaitFor(Func<bool> condition)

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using PullApps.Stubs;
@@ -16,10 +14,7 @@ namespace PullApps.Tests
 
         public void Serve()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestEnvironment.FreePort();
             server = new ShareServer(Folder, port);
             server.Start();
             Uri = "http://127.0.0.1:" + port;

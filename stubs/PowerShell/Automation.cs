@@ -24,11 +24,6 @@ namespace System.Management.Automation
             get { return new PSMemberInfoCollection<PSMemberInfo>(name => (PSMemberInfo)FindProperty(name) ?? FindMethod(name)); }
         }
 
-        public PSMemberInfoCollection<PSPropertyInfo> Properties
-        {
-            get { return new PSMemberInfoCollection<PSPropertyInfo>(FindProperty); }
-        }
-
         public PSMemberInfoCollection<PSMethodInfo> Methods
         {
             get { return new PSMemberInfoCollection<PSMethodInfo>(FindMethod); }
