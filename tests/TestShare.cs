@@ -41,13 +41,13 @@ namespace PullApps.Tests
 
         public static string AppG(string groupId, string versionId, string name, params string[] packageAndVersionIds)
         {
-            StringBuilder xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AppConnectionGroup xmlns=\"http://schemas.microsoft.com/appv/2010/virtualapplicationconnectiongroup\" AppConnectionGroupId=\""
-                + groupId + "\" VersionId=\"" + versionId + "\" Priority=\"0\" DisplayName=\"" + name + "\"><Packages>");
+            StringBuilder xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<appv:AppConnectionGroup xmlns:appv=\"http://schemas.microsoft.com/appv/2010/virtualapplicationconnectiongroup\" AppConnectionGroupId=\""
+                + groupId + "\" VersionId=\"" + versionId + "\" Priority=\"0\" DisplayName=\"" + name + "\"><appv:Packages>");
             for (int i = 0; i < packageAndVersionIds.Length; i += 2)
             {
-                xml.Append("<Package DisplayName=\"p" + i + "\" PackageId=\"" + packageAndVersionIds[i] + "\" VersionId=\"" + packageAndVersionIds[i + 1] + "\" />");
+                xml.Append("<appv:Package DisplayName=\"p" + i + "\" PackageId=\"" + packageAndVersionIds[i] + "\" VersionId=\"" + packageAndVersionIds[i + 1] + "\" />");
             }
-            return xml.Append("</Packages></AppConnectionGroup>").ToString();
+            return xml.Append("</appv:Packages></appv:AppConnectionGroup>").ToString();
         }
 
         // writes a package (a zip holding AppxManifest.xml) at the share-relative path

@@ -57,7 +57,7 @@ namespace AppV_SelfServe.Lists
                         {
                             continue;
                         }
-                        switch (reader.Name.ToUpper())
+                        switch (reader.LocalName.ToUpper())
                         {
                             case "APPCONNECTIONGROUP":
                                 TheGroup.AppConnectionGroupId = reader.GetAttribute("AppConnectionGroupId");

@@ -156,7 +156,7 @@ namespace AppV_SelfService
                         System.Xml.XmlNodeType nType = reader.NodeType;
                         if (nType == System.Xml.XmlNodeType.Element)
                         {
-                            switch (reader.Name.ToUpper())
+                            switch (reader.LocalName.ToUpper())
                             {
                                 case "APPCONNECTIONGROUP":
                                     try { TheGroup.AppConnectionGroupId = reader.GetAttribute("AppConnectionGroupId"); } catch { }
