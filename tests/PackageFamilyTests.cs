@@ -98,5 +98,29 @@ namespace PullApps.Tests
             families.Add(ShareMsix("Contoso.Abc", "1.0.0.0"), 0);
             Assert.True(families.PkgFamiles[0].IsAuthorized && families.PkgFamiles[0].PkgVersions[0].isAssignedSomehow);
         }
+
+        [Fact]
+        public void Versions_AreOrderedAndMarkedOlderByTheirWholeNumber()
+        {
+            TestEnvironment.Configure("UseAD", 0);
+            SortedAppVPkgFamilies appv = new SortedAppVPkgFamilies();
+            appv.Add(ShareAppV("Foo", "1.0.0.10", "foo-v10"), 0);
+            appv.Add(ShareAppV("Foo", "1.0.0.9", "foo-v9"), 0);
+            Assert.Equal(new[] { "1.0.0.9", "1.0.0.10" }, appv.PkgFamiles.Single().PkgVersions.Select(v => v.Version));
+            Assert.Equal(new[] { true, false }, appv.PkgFamiles.Single().PkgVersions.Select(v => v.isNewerVersionAvailable));
+
+            SortedMsixPkgFamilies msix = new SortedMsixPkgFamilies();
+            msix.Add(ShareMsix("Contoso.Baz", "2.0.0.0"), 0);
+            msix.Add(ShareMsix("Contoso.Baz", "1.0.0.0"), 0);
+            Assert.Equal(new[] { true, false }, msix.PkgFamiles.Single().PkgVersions.Select(v => v.isNewerVersionAvailable));
+        }
+
+        [Fact]
+        public void ConnectionGroupFamily_FindsAMemberByItsLowerCaseVersionId()
+        {
+            ConnectionGroupFamily family = new ConnectionGroupFamily("FooBar", "group-id");
+            family.Members.Add(new ConnectionGroupFamilyMember { GroupVersionId = "group-v1" });
+            Assert.Same(family.Members[0], family.FindMemberByVersionId("group-v1"));
+        }
     }
 }

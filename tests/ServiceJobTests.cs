@@ -93,5 +93,21 @@ namespace PullApps.Tests
             AppvClientPackage old = RunCleanupPass();
             Assert.True(old.IsPublishedGlobally);
         }
+
+        // the user-scope publish of the logon pass and of the pipe's APPVADDU
+        [Fact]
+        public void PublishToUser_TakesTheUserConfigurationFromThePackagesFolder()
+        {
+            TestEnvironment.Configure("EventLogLevel", 1);
+            TestEnvironment.ClearClientState();
+            string foo = new TestShare().AddPackage("Foo/Foo.appv", TestShare.AppVManifest("Foo", "foo-id", "foo-v1", "1.0.0.1"));
+            PowerShell.Create().AddCommand("Add-AppvClientPackage").AddParameter("Path", foo).Invoke();
+
+            AppVSelfService.PublishPackage_AppV("foo-id", "foo-v1", Path.GetDirectoryName(foo), "Foo_UserConfig.xml", false);
+
+            AppvClientPackage published = ClientState.Load().AppvPackages.Single();
+            Assert.True(published.IsPublishedToUser);
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(foo), "Foo_UserConfig.xml"), published.UserConfigurationPath);
+        }
     }
 }

@@ -64,7 +64,7 @@ namespace AppV_SelfService
             int position = 0;
             foreach (AllPkgFamilyDisplayItem item in PkgVersions)
             {
-                int iCompare = item.Version.CompareTo(clientItem.Version);
+                int iCompare = new Version(item.Version).CompareTo(new Version(clientItem.Version));
                 if (iCompare == 0)
                 {
                     // update client info
@@ -96,7 +96,7 @@ namespace AppV_SelfService
             }
             foreach (AllPkgFamilyDisplayItem base_item in PkgVersions)
             {
-                if (base_item.Version.CompareTo(item.Version) > 0)
+                if (new Version(base_item.Version).CompareTo(new Version(item.Version)) > 0)
                 {
                     PkgVersions.Insert(position, item);
                     return;
@@ -160,14 +160,14 @@ namespace AppV_SelfService
         public void MarkOlderVersions()
         { // MSIX Version number is a.b.c.d
             // find largest v number
-            int vLatest = -1;
+            Version vLatest = new Version();
             try
             {
                 foreach (AllPkgFamilyDisplayItem allItem in PkgVersions)
                 {
                     try
                     {
-                        int vi = Convert.ToInt32(allItem.Version.Split('.')[3]);
+                        Version vi = new Version(allItem.Version);
                         if(vi > vLatest)
                         {
                             vLatest = vi;
@@ -179,7 +179,7 @@ namespace AppV_SelfService
                 {
                     try
                     {
-                        int vi = Convert.ToInt32(allItem.Version.Split('.')[3]);
+                        Version vi = new Version(allItem.Version);
                         if(vi < vLatest)
                         {
                             allItem.isNewerVersionAvailable = true;

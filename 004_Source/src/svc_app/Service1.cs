@@ -2102,6 +2102,7 @@ namespace AppV_SelfService
                 }
                 else if (UserConfigFile != null && UserConfigFile.Length > 0)
                 {
+                    UserConfigFile = Folder + (Folder.StartsWith("\\") ? "\\" : "/") + UserConfigFile;
                     aCmd2.Parameters.Add("DynamicUserConfigurationPath", UserConfigFile);
                 }
                 pipeL.Commands.Add(aCmd2);
@@ -2691,7 +2692,7 @@ namespace AppV_SelfService
                                             {
                                                 DumpToEventLog(3, PrintSessionId(SessionId) + " Uninstalling Msix Package from user: " + xx1.DisplayName + " Version " + xx1.Version);
 
-                                                RemovePackage_Msix(xx1.cItem_msix.PackageFamilyName, false);
+                                                RemovePackage_Msix(xx1.cItem_msix.PackageFullName, false);
                                             }
                                             catch (Exception ex)
                                             {
@@ -2817,7 +2818,7 @@ namespace AppV_SelfService
                                             {
                                                 DumpToEventLog(3, PrintSessionId(SessionId) + " Uninstalling MSIX Package from user: " + xx1.DisplayName + " Version " + xx1.Version);
 
-                                                RemovePackage_Msix(xx1.cItem_msix.PackageFamilyName, false);
+                                                RemovePackage_Msix(xx1.cItem_msix.PackageFullName, false);
                                             }
                                             catch (Exception ex)
                                             {

@@ -19,7 +19,7 @@ namespace AppV_SelfService
             int insertVersionAtIndex = 0;
             foreach (AllPkgFamilyDisplayItem fi in this.PkgVersions)
             {
-                int rc = fi.Version.CompareTo(clientItem.Version);
+                int rc = new Version(fi.Version).CompareTo(new Version(clientItem.Version));
                 if (rc == 0)
                 {
                     fi.cItem_appv = clientItem;
@@ -51,7 +51,7 @@ namespace AppV_SelfService
             }
             foreach (AllPkgFamilyDisplayItem fi in this.PkgVersions)
             {
-                if (fi.Version.CompareTo(item.Version) > 0)
+                if (new Version(fi.Version).CompareTo(new Version(item.Version)) > 0)
                 {
                     this.PkgVersions.Insert(insertVersionAtIndex, item);
                     return;
@@ -119,7 +119,7 @@ namespace AppV_SelfService
 
         public void MarkOlderVersions()
         {
-            int highestVersion = -1;
+            Version highestVersion = new Version();
 
             // find the highest version
             try
@@ -128,10 +128,10 @@ namespace AppV_SelfService
                 {
                     try
                     {
-                        int revision = Convert.ToInt32(pfdi.Version.Split('.')[3]);
-                        if (revision > highestVersion)
+                        Version version = new Version(pfdi.Version);
+                        if (version > highestVersion)
                         {
-                            highestVersion = revision;
+                            highestVersion = version;
                         }
                     }
                     catch { }
@@ -142,8 +142,8 @@ namespace AppV_SelfService
                 {
                     try
                     {
-                        int revision = Convert.ToInt32(pfdi.Version.Split('.')[3]);
-                        if (revision < highestVersion)
+                        Version version = new Version(pfdi.Version);
+                        if (version < highestVersion)
                         {
                             pfdi.isNewerVersionAvailable = true;
                         }

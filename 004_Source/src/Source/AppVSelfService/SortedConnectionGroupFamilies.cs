@@ -21,7 +21,7 @@ namespace AppV_SelfService
             {
                 foreach (ConnectionGroupFamilyMember cgfm in this.Members)
                 {
-                    if (cgfm.GroupVersionId.ToUpper().Equals(versionid))
+                    if (cgfm.GroupVersionId.ToUpper().Equals(versionid.ToUpper()))
                     {
                         return cgfm;
                     }
