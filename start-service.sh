@@ -12,8 +12,8 @@ fi
 SHARE=$(realpath "$1")
 PORT=${2:-8086}
 URI=http://127.0.0.1:$PORT
-BIN=$PWD/004_Source/src/bin/Debug/net48
-dotnet build 004_Source/src/AppV_SelfService.csproj -v q -nologo
+BIN=$PWD/AppV_SelfService/bin/Debug/net48
+dotnet build AppV_SelfService/AppV_SelfService.csproj -v q -nologo
 dotnet build stubs/share/ShareServer.csproj -v q -nologo
 mkdir -p "$RUN/registry/LocalMachine/software/lorrotia/pullapps"
 cat > "$RUN/registry/LocalMachine/software/lorrotia/pullapps/values.xml" <<XML
