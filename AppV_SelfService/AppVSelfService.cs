@@ -517,7 +517,7 @@ namespace AppV_SelfService
                 }
                 PowerShell ps = PowerShell.Create();
 
-                psLine = "Add-AppXProvisionedPackage -FolderPath " + EncaseEnSingleParens(Folder + pathSep + MsixFile);
+                psLine = "Add-AppXProvisionedPackage -FolderPath " + EncaseInQuotes(Folder + pathSep + MsixFile);
                 ps.AddCommand("Add-AppXProvisionedPackage").AddParameter("FolderPath", Folder + pathSep + MsixFile);
                 if (LicensePath != null && LicensePath.Length > 0)
                 {
@@ -575,7 +575,7 @@ namespace AppV_SelfService
                 }
                 PowerShell ps = PowerShell.Create();
 
-                psLine = "Add-AppXPackage -Path " + EncaseEnSingleParens(Folder + pathSep + MsixFile);
+                psLine = "Add-AppXPackage -Path " + EncaseInQuotes(Folder + pathSep + MsixFile);
                 ps.AddCommand("Add-AppXPackage").AddParameter("Path", Folder + pathSep + MsixFile);
                 if (ForceApplicationShutdown)
                 {
@@ -765,7 +765,7 @@ namespace AppV_SelfService
             {
                 PowerShell ps = PowerShell.Create();
 
-                psLine = @"Add-AppvClientConnectionGroup -Path " + EncaseEnSingleParens(PathToAppGFile);
+                psLine = @"Add-AppvClientConnectionGroup -Path " + EncaseInQuotes(PathToAppGFile);
                 ps.AddCommand("Add-AppvClientConnectionGroup").AddParameter("Path", PathToAppGFile);
 
                 DumpToEventLog(5, "cmd created " + psLine);
@@ -2226,7 +2226,7 @@ namespace AppV_SelfService
             }
         }
 
-        public static string EncaseEnSingleParens(string input)
+        public static string EncaseInQuotes(string input)
         {
             if (!input.StartsWith("'") && !input.StartsWith("\""))
             {
