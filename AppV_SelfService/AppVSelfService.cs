@@ -131,7 +131,6 @@ namespace AppV_SelfService
         private static void RunBackground_ProcLogon(LogonData logonondata)
         {
             BackgroundWorker a_BackgroundWorkerPL = new BackgroundWorker();
-            a_BackgroundWorkerPL = new BackgroundWorker();
             a_BackgroundWorkerPL.WorkerSupportsCancellation = false;    // only will be launching one at a time, and concurrency might have some risk
             a_BackgroundWorkerPL.WorkerReportsProgress = true;
             a_BackgroundWorkerPL.DoWork += new DoWorkEventHandler(BGPL_DoWork);
@@ -936,11 +935,7 @@ namespace AppV_SelfService
 
         private void RunBackgroundListener()
         {
-            if (BackgroundWorker == null)
-            {
-                BackgroundWorker = new BackgroundWorker();
-            }
-            else if (BackgroundWorker.IsBusy)
+            if (BackgroundWorker != null && BackgroundWorker.IsBusy)
             {
                 return;
             }
@@ -1061,8 +1056,7 @@ namespace AppV_SelfService
                                                         {
                                                             DumpToEventLog(3, "Impersonation Complete");
 
-                                                            WindowsIdentity currentUserWI = preClient_WindowsIdentity;
-                                                            M_CurrentUserWindowsIdentity = currentUserWI;
+                                                            M_CurrentUserWindowsIdentity = preClient_WindowsIdentity;
 
                                                             PublishPackage_AppV(parms[3], parms[4], parms[1], conGroupSecurityDescriptor, forMachine);
 
@@ -1140,8 +1134,7 @@ namespace AppV_SelfService
                                                     {
                                                         DumpToEventLog(3, "Impersonation Complete");
 
-                                                        WindowsIdentity currentUserWI = preClient_WindowsIdentity;
-                                                        M_CurrentUserWindowsIdentity = currentUserWI;
+                                                        M_CurrentUserWindowsIdentity = preClient_WindowsIdentity;
 
                                                         AddPackage_Msix(parms[1], parms[2], false, false, false);
 
@@ -1217,8 +1210,7 @@ namespace AppV_SelfService
                                                         {
                                                             DumpToEventLog(2, "Impersonation Complete");
 
-                                                            WindowsIdentity currentUserWI = preClient_WindowsIdentity;
-                                                            M_CurrentUserWindowsIdentity = currentUserWI;
+                                                            M_CurrentUserWindowsIdentity = preClient_WindowsIdentity;
 
                                                             UnpublishPackage_AppV(parms[1], parms[2], forMachine);
                                                             gotIt = true;
@@ -1288,8 +1280,7 @@ namespace AppV_SelfService
                                                     {
                                                         DumpToEventLog(2, "Impersonation Complete");
 
-                                                        WindowsIdentity currentUserWI = preClient_WindowsIdentity;
-                                                        M_CurrentUserWindowsIdentity = currentUserWI;
+                                                        M_CurrentUserWindowsIdentity = preClient_WindowsIdentity;
                                                         gotIt = true;
 
                                                         implerClient_WindowsImpersonationContext.Undo();
@@ -1362,8 +1353,7 @@ namespace AppV_SelfService
                                                         {
                                                             DumpToEventLog(2, "Impersonation Complete");
 
-                                                            WindowsIdentity currentUserWI = preClient_WindowsIdentity;
-                                                            M_CurrentUserWindowsIdentity = currentUserWI;
+                                                            M_CurrentUserWindowsIdentity = preClient_WindowsIdentity;
 
                                                             UnpublishPackage_AppV(parms[1], parms[2], forMachine);
                                                             gotIt = true;

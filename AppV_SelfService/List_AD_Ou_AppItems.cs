@@ -70,7 +70,6 @@ namespace AppV_SelfService
                             System.DirectoryServices.DirectoryEntry de = adu.MyAppObjects[appcount].GetDirectoryEntry();
 
                             object obGpoFriendlyName = de.InvokeGet("cn");
-                            object ObjectSID = de.Properties["objectsid"];
                             byte[] SidBytes = (byte[])de.InvokeGet("objectsid");
                             string objectSidString = adu.AsGuidString(SidBytes);
 

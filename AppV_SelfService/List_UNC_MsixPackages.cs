@@ -40,8 +40,7 @@ namespace AppV_SelfService
 
         public bool GetWebCollection_Msix(int SessionId, int DebugLevel)
         {
-            bool result = false;
-            result = true;
+            bool result = true;
             try
             {
                 this.pList_Msix.Clear();
@@ -174,16 +173,14 @@ namespace AppV_SelfService
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string x = "XX = " + ex.Message;
             }
         }
 
         public bool GetCollection_Msix(int SessionId, int DebugLevel)
         {
-            bool result = false;
-            result = true;
+            bool result = true;
             try
             {
                 this.pList_Msix.Clear();
@@ -283,8 +280,7 @@ namespace AppV_SelfService
         //	<Identity Name="Contoso.ContosoPDFApp" Publisher="CN=Contoso Software, O=Contoso Corporation, C=US" Version="1.0.0.0" ProcessorArchitecture="x86" />
         private bool ProcessAnMsixFile(int SessionId, PkgItemUNC_Msix item, Stream s, string URI)
         {
-            bool result = false;
-            result = true;
+            bool result = true;
             try
             {
                 using (XmlReader reader = XmlReader.Create(s))

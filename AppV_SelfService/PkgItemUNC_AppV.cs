@@ -22,7 +22,6 @@ namespace AppV_SelfService
         public PkgItemUNC_AppV(string folder)
         {
             UNC_Folder = folder;
-            return;
         }
 
         public void AddAppVName(string appvfilename)
