@@ -87,7 +87,7 @@ namespace AdIfLibrary
             CurrentMachineName = "";
             try
             {
-                CurrentDomainName = GetCurrrentDomainName();
+                CurrentDomainName = GetCurrentDomainName();
                 CurrentMachineName = GetCurrentMachineName();
                 if ((CurrentDomainName.Length > 0) && (CurrentMachineName.Length > 0))
                 {
@@ -210,7 +210,7 @@ namespace AdIfLibrary
             }
         }
 
-        private string GetCurrrentDomainName()
+        private string GetCurrentDomainName()
         {
             string retVal = "";
             try
