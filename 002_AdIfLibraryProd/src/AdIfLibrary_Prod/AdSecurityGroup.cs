@@ -138,7 +138,6 @@ namespace AdIfLibrary
                                     {
                                         DirectoryEntry TestADPackageGroup = ResultCollection[i].GetDirectoryEntry();
                                         object TestADGroupObject = TestADPackageGroup.InvokeGet("cn");
-                                        object ADGroupObject_objectsid_LIST = TestADPackageGroup.Properties["objectsid"];
                                         byte[] ADGroupObject_objectsid_BYTE = (byte[])TestADPackageGroup.InvokeGet("objectsid");
                                         string ADGroupObject_objectsid_STR = AsGuidString(ADGroupObject_objectsid_BYTE);
                                         bool IsCurrentUserInThisAdGroup = false;
@@ -372,7 +371,6 @@ namespace AdIfLibrary
             }
             try
             {
-                object ADGroupObject_objectsid_LIST = AppPkgOuDe.Properties["objectsid"];
                 byte[] ADGroupObject_objectsid_BYTE = (byte[])AppPkgOuDe.InvokeGet("objectsid");
                 string ADGroupObject_objectsid_STR = AsGuidString(ADGroupObject_objectsid_BYTE);
                 for (int i = 0; i < CurrentUserIdentity.Groups.Count; i++) //Also look inside each of the current user's AD Groups
@@ -441,7 +439,6 @@ namespace AdIfLibrary
             }
             try
             {
-                object ADGroupObject_objectsid_LIST = AppPkgOuDe.Properties["objectsid"];
                 byte[] ADGroupObject_objectsid_BYTE = (byte[])AppPkgOuDe.InvokeGet("objectsid");
                 string ADGroupObject_objectsid_STR = AsGuidString(ADGroupObject_objectsid_BYTE);
                 string ADUserObject_objectsid_STR = CurrentMachineWindowsIdentity.Sid.ToString();
