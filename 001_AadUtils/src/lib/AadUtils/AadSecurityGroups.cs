@@ -42,14 +42,14 @@ namespace AadIfLibrary
 
             try
             {
-                DaemonGetTokenAndMakeGroupsRequest(tenant, clientID, clientsecret, scopes, requestURI, GroupResults);
+                await DaemonGetTokenAndMakeGroupsRequest(tenant, clientID, clientsecret, scopes, requestURI, GroupResults);
             }
             catch
             {
             }
         }
 
-        static async void DaemonGetTokenAndMakeGroupsRequest(string tenant, string clientID, string clientsecret, string[] scopes, string RequestURI, Action<JObject> GetsResults)
+        static async Task DaemonGetTokenAndMakeGroupsRequest(string tenant, string clientID, string clientsecret, string[] scopes, string RequestURI, Action<JObject> GetsResults)
         {
             result = null;
 
