@@ -20,7 +20,7 @@ namespace AppV_SelfServe.Classes
             int i = 0;
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
-                int result = pfdi.Version.CompareTo(clientItem.Version);
+                int result = new Version(pfdi.Version).CompareTo(new Version(clientItem.Version));
                 if (result == 0)
                 {
                     pfdi.cItem_appv = clientItem;
@@ -49,7 +49,7 @@ namespace AppV_SelfServe.Classes
             }
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
-                if (pfdi.Version.CompareTo(item.Version) > 0)
+                if (new Version(pfdi.Version).CompareTo(new Version(item.Version)) > 0)
                 {
                     PkgVersions.Insert(i, item);
                     return;
@@ -85,17 +85,17 @@ namespace AppV_SelfServe.Classes
 
         public void MarkOlderVersions()
         {
-            // the versions are a.b.c.d: the highest revision is the newest
-            int highestVersion = -1;
+            // the versions are a.b.c.d: the highest version is the newest
+            Version highestVersion = new Version();
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
-                try { highestVersion = Math.Max(highestVersion, Convert.ToInt32(pfdi.Version.Split('.')[3])); } catch { }
+                try { if (new Version(pfdi.Version) > highestVersion) { highestVersion = new Version(pfdi.Version); } } catch { }
             }
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
                 try
                 {
-                    if (Convert.ToInt32(pfdi.Version.Split('.')[3]) < highestVersion)
+                    if (new Version(pfdi.Version) < highestVersion)
                     {
                         pfdi.isNewerVersionAvailable = true;
                     }

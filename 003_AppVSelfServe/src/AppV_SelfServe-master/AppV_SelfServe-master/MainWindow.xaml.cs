@@ -52,7 +52,7 @@ namespace AppV_SelfServe
                     if (puc != null)
                     {
                         MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                        UninstallPackage_Msix(puc.PkgInternal_FamilyName, AsGlobal);
+                        UninstallPackage_Msix(M_fCurrentPackages[foo].cItem_msix?.PackageFullName, AsGlobal);
                         this.RunAPass();
                     }
                     else if (pc != null && pc.Count > 0)
@@ -60,7 +60,7 @@ namespace AppV_SelfServe
                         foreach (PkgItem_Msix p in pc)
                         {
                             MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                            UninstallPackage_Msix(p.PackageFamilyName, AsGlobal);
+                            UninstallPackage_Msix(p.PackageFullName, AsGlobal);
                         }
                         this.RunAPass();
                     }
@@ -114,7 +114,7 @@ namespace AppV_SelfServe
                     if (puc != null)
                     {
                         MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                        UninstallPackage_Msix(puc.PkgInternal_FamilyName, AsGlobal);
+                        UninstallPackage_Msix(M_fCurrentPackages[foo].cItem_msix?.PackageFullName, AsGlobal);
                         this.RunAPass();
                     }
                     else if (pc != null && pc.Count > 0)
@@ -122,7 +122,7 @@ namespace AppV_SelfServe
                         foreach (PkgItem_Msix p in pc)
                         {
                             MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                            UninstallPackage_Msix(p.PackageFamilyName, AsGlobal);
+                            UninstallPackage_Msix(p.PackageFullName, AsGlobal);
                         }
                         this.RunAPass();
                     }

@@ -354,6 +354,7 @@ namespace AppV_SelfServe
                     DumpToEventlog(5, "Pipeline created for uninstall of " + PackageFullName);
                     Command cmd = new Command("Remove-AppXPackage");
                     cmd.Parameters.Add("Package", PackageFullName);
+                    pipeline.Commands.Add(cmd);
                     tempCmdText = cmd.CommandText + " -Package " + PackageFullName;
                     DumpToEventlog(5, "cmd1 created " + tempCmdText);
                     Command cmd2 = new Command("out-default");

@@ -224,7 +224,7 @@ namespace AppV_SelfServe.Classes
             {
                 if (item.Version != null)
                 {
-                    int result = item.Version.CompareTo(clientItem.Version);
+                    int result = new Version(item.Version).CompareTo(clientItem.Version == null ? null : new Version(clientItem.Version));
 
                     // See if this is a duplicate version
                     if (result == 0)
@@ -285,7 +285,7 @@ namespace AppV_SelfServe.Classes
             {
                 if (pfdi.Version != null) // Valid Version String
                 {
-                    int result = pfdi.Version.CompareTo(item.Version);
+                    int result = new Version(pfdi.Version).CompareTo(item.Version == null ? null : new Version(item.Version));
 
                     // See if we should insert it before this item
                     if (result > 0)
@@ -412,7 +412,7 @@ namespace AppV_SelfServe.Classes
 
         public void MarkOlderVersions()
         {
-            Int32 highest = -1;
+            Version highest = new Version();
             try
             {
                 foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
@@ -421,8 +421,7 @@ namespace AppV_SelfServe.Classes
                     {
                         if (pfdi.Version != null)
                         {
-                            string[] versionSplit = pfdi.Version.Split(new char[] { '.' });
-                            Int32 workingVersion = System.Convert.ToInt32(versionSplit[3]);
+                            Version workingVersion = new Version(pfdi.Version);
                             if (workingVersion > highest)
                             {
                                 highest = workingVersion;
@@ -440,8 +439,7 @@ namespace AppV_SelfServe.Classes
                     {
                         if (pfdi.Version != null)
                         {
-                            string[] versionSplit = pfdi.Version.Split(new char[] { '.' });
-                            Int32 workingVersion = System.Convert.ToInt32(versionSplit[3]);
+                            Version workingVersion = new Version(pfdi.Version);
 
                             if (workingVersion < highest)
                             {
