@@ -421,11 +421,8 @@ namespace AppV_SelfServe
         //Icons/Icons/Icons/Icons
 
         private void RunBackground_Icon() {
-            if(BGIcon_BackgroundWorker == null) {
-                BGIcon_BackgroundWorker = new BackgroundWorker();
-            } else {
-                if(BGIcon_BackgroundWorker.IsBusy)
-                    return;
+            if(BGIcon_BackgroundWorker != null && BGIcon_BackgroundWorker.IsBusy) {
+                return;
             }
 
 

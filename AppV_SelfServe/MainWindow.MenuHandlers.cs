@@ -196,10 +196,9 @@ namespace AppV_SelfServe
                         System.Diagnostics.EventLog.WriteEntry(eSource2, msg, System.Diagnostics.EventLogEntryType.Information, DebugLevel);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // intentionally left blank.
-                    string foo = (" " + e.Message + " ");
                 }
             }
         }

@@ -341,7 +341,6 @@ namespace AppV_SelfServe
         void BGRationalize_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // don't really want progress change
-            int p = e.ProgressPercentage;
         }
 
         private void RationalizeForByName(SortedAppVPkgFamilies t_AppVPkgsSortedByName)
@@ -413,9 +412,8 @@ namespace AppV_SelfServe
                 { 
                     t_MsixPkgsSortedByName.Add(pkgi);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string bp = ex.Message;
                 }
             }
 

@@ -465,7 +465,7 @@ namespace AppV_SelfServe
 
         public AppV_SelfServe.Classes.PkgItemUNC_AppV FindNeweR_URIItemByNameId(string name, string PkgId, string PkgVerId, string Version)
         {
-            var retVal = (AppV_SelfServe.Classes.PkgItemUNC_AppV)null;
+            PkgItemUNC_AppV retVal = null;
             int tNumVer;
 
             try
@@ -504,8 +504,8 @@ namespace AppV_SelfServe
         }
         public AppV_SelfServe.Classes.PkgItemUNC_AppV FindNewest_UncItemByName_AppV(string name)
         {
-            var retVal = (AppV_SelfServe.Classes.PkgItemUNC_AppV)null;
-            var rVersion = (string)null;
+            PkgItemUNC_AppV retVal = null;
+            string rVersion = null;
 
             foreach (PkgItemUNC_AppV pi in M_UNC_Packages.pList_AppV)
             {
@@ -535,8 +535,8 @@ namespace AppV_SelfServe
 
         public AppV_SelfServe.Classes.PkgItemUNC_Msix FindNewest_UncItemByName_Msix(string name)
         {
-            var retVal = (AppV_SelfServe.Classes.PkgItemUNC_Msix)null;
-            var rVersion = (string)null;
+            PkgItemUNC_Msix retVal = null;
+            string rVersion = null;
 
             foreach (PkgItemUNC_Msix pi in M_UNC_Packages.pList_Msix)
             {
@@ -565,7 +565,7 @@ namespace AppV_SelfServe
         }
         public AppV_SelfServe.Classes.PkgItemUNC_AppV Find_UncItemByIds(string PkgId, string PkgVerId)
         {
-            var retVal = (AppV_SelfServe.Classes.PkgItemUNC_AppV)null;
+            PkgItemUNC_AppV retVal = null;
 
             foreach (PkgItemUNC_AppV pi in M_UNC_Packages.pList_AppV)
             {

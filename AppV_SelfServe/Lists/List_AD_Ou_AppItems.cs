@@ -38,7 +38,6 @@ namespace AppV_SelfServe.Lists
                         Object obVal = de.InvokeGet("cn");
                         MainWindow.DumpToEventlog(8, "Checking AD Group " + obVal.ToString());
 
-                        PropertyValueCollection properties = de.Properties["objectsid"];
 
                         byte[] objectSid = (byte[])de.InvokeGet("objectsid");
                         string str_objectSid = adu.AsGuidString(objectSid);
@@ -122,7 +121,7 @@ namespace AppV_SelfServe.Lists
                 {
                     try
                     {
-                        MainWindow.DumpToEventlog(8, "Checking AAD Group " + ((AadSecurityGroup)(aadSecurityGroups.aadSecurityGroups[i])).AadGroup);
+                        MainWindow.DumpToEventlog(8, "Checking AAD Group " + aadSecurityGroups.aadSecurityGroups[i].AadGroup);
 
                     }
                     catch (System.Exception exc)
