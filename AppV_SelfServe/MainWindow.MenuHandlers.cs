@@ -27,13 +27,12 @@ namespace AppV_SelfServe
         {
             try
             {
-                int foo = CurrentPackages.SelectedIndex;
+                AllPkgFamilyDisplayItem selected = (AllPkgFamilyDisplayItem)((ListView)((ContextMenu)((MenuItem)sender).Parent).PlacementTarget).SelectedItem;
 
-                PkgItemUNC_AppV pv = FindNewest_UncItemByName_AppV(M_fCurrentPackages[foo].DisplayName);
-                if (pv != null)
+                if (selected.cItem_appv != null)
                 {
-                    List<ClientConnGroup_AppV> fcg = GetCGsforPkg(M_fCurrentPackages[foo].PackageID,
-                        M_fCurrentPackages[foo].PackageVersionId, AsGlobal);
+                    List<ClientConnGroup_AppV> fcg = GetCGsforPkg(selected.PackageID,
+                        selected.PackageVersionId, AsGlobal);
 
                     foreach (ClientConnGroup_AppV cg in fcg)
                     {
@@ -41,25 +40,25 @@ namespace AppV_SelfServe
                         this.DisableAppVConnGroup(cg.AppConnectionGroupId, cg.VersionId, AsGlobal);
                     }
 
-                    MainWindow.DumpToEventlog(3, "Request to remove package (version)" + M_fCurrentPackages[foo].DisplayName + ": " + pv.PkgInternal_IDGuid + " " + pv.PkgInternal_VersionIDGuid);
-                    RemovePackage_AppV(pv.PkgInternal_IDGuid, pv.PkgInternal_VersionIDGuid, AsGlobal);
+                    MainWindow.DumpToEventlog(3, "Request to remove package (version)" + selected.DisplayName + ": " + selected.PackageID + " " + selected.PackageVersionId);
+                    RemovePackage_AppV(selected.PackageID, selected.PackageVersionId, AsGlobal);
                     this.RunAPass();
                 }
                 else
                 {
-                    PkgItemUNC_Msix puc = this.FindNewest_UncItemByName_Msix(M_fCurrentPackages[foo].DisplayName);
-                    List<PkgItem_Msix> pc = this.FindClientItemsbyName_Msix(M_fCurrentPackages[foo].DisplayName);
+                    PkgItemUNC_Msix puc = this.FindNewest_UncItemByName_Msix(selected.DisplayName);
+                    List<PkgItem_Msix> pc = this.FindClientItemsbyName_Msix(selected.DisplayName);
                     if (puc != null)
                     {
-                        MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                        UninstallPackage_Msix(M_fCurrentPackages[foo].cItem_msix?.PackageFullName, AsGlobal);
+                        MainWindow.DumpToEventlog(3, "Request to uninstall package " + selected.DisplayName);
+                        UninstallPackage_Msix(selected.cItem_msix?.PackageFullName, AsGlobal);
                         this.RunAPass();
                     }
                     else if (pc != null && pc.Count > 0)
                     {
                         foreach (PkgItem_Msix p in pc)
                         {
-                            MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
+                            MainWindow.DumpToEventlog(3, "Request to uninstall package " + selected.DisplayName);
                             UninstallPackage_Msix(p.PackageFullName, AsGlobal);
                         }
                         this.RunAPass();
@@ -90,12 +89,11 @@ namespace AppV_SelfServe
         {
             try
             {
-                int foo = CurrentPackages.SelectedIndex;
+                AllPkgFamilyDisplayItem selected = (AllPkgFamilyDisplayItem)((ListView)((ContextMenu)((MenuItem)sender).Parent).PlacementTarget).SelectedItem;
 
-                PkgItemUNC_AppV pv = FindNewest_UncItemByName_AppV(M_fCurrentPackages[foo].DisplayName);
-                if (pv != null)
+                if (selected.cItem_appv != null)
                 {
-                    List<ClientConnGroup_AppV> fcg = GetCGsforPkg(M_fCurrentPackages[foo].PackageID, M_fCurrentPackages[foo].PackageVersionId,
+                    List<ClientConnGroup_AppV> fcg = GetCGsforPkg(selected.PackageID, selected.PackageVersionId,
                         AsGlobal);
 
                     foreach (ClientConnGroup_AppV cg in fcg)
@@ -103,25 +101,25 @@ namespace AppV_SelfServe
                         MainWindow.DumpToEventlog(3, "Request to disable dependent connection group " + cg.DisplayName + " VersionId=" + cg.VersionId);
                         this.DisableAppVConnGroup(cg.AppConnectionGroupId, cg.VersionId, AsGlobal);
                     }
-                    MainWindow.DumpToEventlog(3, "Request to remove package (version)" + M_fCurrentPackages[foo].DisplayName + ": " + pv.PkgInternal_IDGuid + " " + pv.PkgInternal_VersionIDGuid);
-                    this.UnpublishPackage_AppV(pv.PkgInternal_IDGuid, pv.PkgInternal_VersionIDGuid, AsGlobal);
+                    MainWindow.DumpToEventlog(3, "Request to remove package (version)" + selected.DisplayName + ": " + selected.PackageID + " " + selected.PackageVersionId);
+                    this.UnpublishPackage_AppV(selected.PackageID, selected.PackageVersionId, AsGlobal);
                     this.RunAPass();
                 }
                 else
                 {
-                    PkgItemUNC_Msix puc = this.FindNewest_UncItemByName_Msix(M_fCurrentPackages[foo].DisplayName);
-                    List<PkgItem_Msix> pc = this.FindClientItemsbyName_Msix(M_fCurrentPackages[foo].DisplayName);
+                    PkgItemUNC_Msix puc = this.FindNewest_UncItemByName_Msix(selected.DisplayName);
+                    List<PkgItem_Msix> pc = this.FindClientItemsbyName_Msix(selected.DisplayName);
                     if (puc != null)
                     {
-                        MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
-                        UninstallPackage_Msix(M_fCurrentPackages[foo].cItem_msix?.PackageFullName, AsGlobal);
+                        MainWindow.DumpToEventlog(3, "Request to uninstall package " + selected.DisplayName);
+                        UninstallPackage_Msix(selected.cItem_msix?.PackageFullName, AsGlobal);
                         this.RunAPass();
                     }
                     else if (pc != null && pc.Count > 0)
                     {
                         foreach (PkgItem_Msix p in pc)
                         {
-                            MainWindow.DumpToEventlog(3, "Request to uninstall package " + M_fCurrentPackages[foo].DisplayName);
+                            MainWindow.DumpToEventlog(3, "Request to uninstall package " + selected.DisplayName);
                             UninstallPackage_Msix(p.PackageFullName, AsGlobal);
                         }
                         this.RunAPass();
@@ -453,47 +451,47 @@ namespace AppV_SelfServe
                     if (_fCurrentPackages[foo].cItem_appv != null)
                     {
                         if (_fCurrentPackages[foo].cItem_appv.IsPublishedToUser)
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = true; }
+                        else
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = false; }
+
+                        if (_fCurrentPackages[foo].cItem_appv.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[1]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[1]).IsEnabled = false; }
 
-                        if (_fCurrentPackages[foo].cItem_appv.IsPublishedGlobally)
+                        if (!_fCurrentPackages[foo].cItem_appv.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[2]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[2]).IsEnabled = false; }
 
-                        if (!_fCurrentPackages[foo].cItem_appv.IsPublishedGlobally)
+                        if (!_fCurrentPackages[foo].cItem_appv.IsPublishedToUser)
                         { ((MenuItem)cmu.Items[3]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[3]).IsEnabled = false; }
-
-                        if (!_fCurrentPackages[foo].cItem_appv.IsPublishedToUser)
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = true; }
-                        else
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = false; }
                     }
 
                     else if (_fCurrentPackages[foo].cItem_msix != null)
                     {
                         if (_fCurrentPackages[foo].cItem_msix.IsPublishedToUser)
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = true; }
+                        else
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = false; }
+
+                        if (_fCurrentPackages[foo].cItem_msix.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[1]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[1]).IsEnabled = false; }
 
-                        if (_fCurrentPackages[foo].cItem_msix.IsPublishedGlobally)
+                        if (!_fCurrentPackages[foo].cItem_msix.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[2]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[2]).IsEnabled = false; }
 
-                        if (!_fCurrentPackages[foo].cItem_msix.IsPublishedGlobally)
+                        if (!_fCurrentPackages[foo].cItem_msix.IsPublishedToUser)
                         { ((MenuItem)cmu.Items[3]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[3]).IsEnabled = false; }
-
-                        if (!_fCurrentPackages[foo].cItem_msix.IsPublishedToUser)
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = true; }
-                        else
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = false; }
                     }
                 }
             }
@@ -516,48 +514,48 @@ namespace AppV_SelfServe
                     if (_fUnauthorizedPackages[foo].cItem_appv != null)
                     {
                         if (this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedToUser)
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = true; }
+                        else
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = false; }
+
+                        if (this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[1]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[1]).IsEnabled = false; }
 
-                        if (this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedGlobally)
+                        if (!this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[2]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[2]).IsEnabled = false; }
 
-                        if (!this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedGlobally)
+                        if (!this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedToUser)
                         { ((MenuItem)cmu.Items[3]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[3]).IsEnabled = false; }
-
-                        if (!this._fUnauthorizedPackages[foo].cItem_appv.IsPublishedToUser)
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = true; }
-                        else
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = false; }
                     }
 
                     else if (_fUnauthorizedPackages[foo].cItem_msix != null)
                     {
                         if (this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedToUser)
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = true; }
+                        else
+                        { ((MenuItem)cmu.Items[0]).IsEnabled = false; }
+
+                        if (this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[1]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[1]).IsEnabled = false; }
 
-                        if (this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedGlobally)
+                        if (!this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedGlobally)
                         { ((MenuItem)cmu.Items[2]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[2]).IsEnabled = false; }
 
-                        if (!this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedGlobally)
+
+                        if (!this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedToUser)
                         { ((MenuItem)cmu.Items[3]).IsEnabled = true; }
                         else
                         { ((MenuItem)cmu.Items[3]).IsEnabled = false; }
-
-
-                        if (!this._fUnauthorizedPackages[foo].cItem_msix.IsPublishedToUser)
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = true; }
-                        else
-                        { ((MenuItem)cmu.Items[4]).IsEnabled = false; }
                     }
                 }
             }
@@ -578,14 +576,14 @@ namespace AppV_SelfServe
                     int foo = AvailablePackages.SelectedIndex;
 
                     if (this._fAvailablePackages[foo].isAssignedToUser || (!M_Configuration.R_UseAD))
+                    { ((MenuItem)cmu.Items[0]).IsEnabled = true; }
+                    else
+                    { ((MenuItem)cmu.Items[0]).IsEnabled = false; }
+
+                    if (this._fAvailablePackages[foo].isAssignedToMachine || (!M_Configuration.R_UseAD))
                     { ((MenuItem)cmu.Items[1]).IsEnabled = true; }
                     else
                     { ((MenuItem)cmu.Items[1]).IsEnabled = false; }
-
-                    if (this._fAvailablePackages[foo].isAssignedToMachine || (!M_Configuration.R_UseAD))
-                    { ((MenuItem)cmu.Items[2]).IsEnabled = true; }
-                    else
-                    { ((MenuItem)cmu.Items[2]).IsEnabled = false; }
                 }
                 e.Handled = true;
             }
