@@ -89,7 +89,7 @@ namespace AppV_SelfServe.Classes
             Version highestVersion = new Version();
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
-                try { if (new Version(pfdi.Version) > highestVersion) { highestVersion = new Version(pfdi.Version); } } catch { }
+                try { Version version = new Version(pfdi.Version); if (version > highestVersion) { highestVersion = version; } } catch { }
             }
             foreach (AllPkgFamilyDisplayItem pfdi in PkgVersions)
             {
